@@ -4,7 +4,7 @@ using ImageMagick;
 internal class Program
 {
     private const string TargetDir = @"C:\ProgramData\GOG.com\Galaxy\webcache";
-    private const string UrlBase = "https://images.gog.com";
+    private static readonly string UrlBase = Environment.GetEnvironmentVariable("IMAGES_URL") ?? "https://images.gog.com";
     private const string DonationUrl = "donate.dordara.com";
 
     private static readonly HttpClient client = new();
