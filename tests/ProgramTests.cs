@@ -10,7 +10,8 @@ public class ProgramTests
     private readonly string Work = Directory.CreateTempSubdirectory().FullName;
 
     // On Linux the program's Windows path is one folder with that literal name under the working directory.
-    private string Cache => Path.Combine(Work, @"C:\ProgramData\GOG.com\Galaxy\webcache");
+    private const string CacheDir = @"C:\ProgramData\GOG.com\Galaxy\webcache";
+    private string Cache => Path.Combine(Work, CacheDir);
     private string Served => Path.Combine(Work, "served");
 
     public ProgramTests()
@@ -85,7 +86,7 @@ public class ProgramTests
         Assert.Equal(MagickFormat.WebP, new MagickImageInfo(Path.Combine(Cache, "sub/b.webp")).Format);
         Assert.False(File.Exists(Path.Combine(Cache, "missing.webp")));
         Assert.Equal(0, new FileInfo(Path.Combine(Cache, "broken.webp")).Length);
-        Assert.Contains($"Error processing file {Path.Combine(Cache, "broken.webp")[(Work.Length + 1)..]}", output);
+        Assert.Contains($"Error processing file {CacheDir}/broken.webp", output);
         Assert.Equal("kept", File.ReadAllText(Path.Combine(Cache, "full.webp")));
         Assert.Equal(0, new FileInfo(Path.Combine(Cache, "empty.png")).Length);
         Assert.Contains("100%", output);
