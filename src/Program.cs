@@ -49,7 +49,7 @@ internal class Program
 
         try
         {
-            var response = await client.GetAsync(url);
+            using var response = await client.GetAsync(url);
             if (response.IsSuccessStatusCode)
             {
                 // The response is decoded and then re-encoded as WebP. A body that is not a
@@ -74,10 +74,10 @@ internal class Program
 
     private static void UpdateProgress()
     {
-        Interlocked.Increment(ref CompletedTasks);
+        var completed = Interlocked.Increment(ref CompletedTasks);
         // For example, 3 of 7 gives 42%. With no empty files this method never runs, so there is
         // no division by zero.
-        var percentage = (int)((double)CompletedTasks / TotalTasks * 100);
+        var percentage = (int)((double)completed / TotalTasks * 100);
         percentage = Math.Max(0, Math.Min(100, percentage));
         Program.ProgressBar.Display(percentage);
     }
