@@ -79,7 +79,7 @@ internal class Program
         // no division by zero.
         var percentage = (int)((double)completed / TotalTasks * 100);
         percentage = Math.Max(0, Math.Min(100, percentage));
-        Program.ProgressBar.Display(percentage);
+        ProgressBar.Display(percentage);
     }
 
     private static void DisplayResults()
